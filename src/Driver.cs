@@ -493,7 +493,7 @@ namespace CSharpImpl {
          assembly = assembliesByName[imagePath].Assembly;       
        else {
         try {          
-          assembly = Assembly.ReflectionOnlyLoad(imagePath);              
+          assembly = isDotNetCore ? Assembly.Load(imagePath) : Assembly.ReflectionOnlyLoad(imagePath);              
         }
         catch(Exception e) {          
           var shortName = getShortName(imagePath);          
@@ -503,7 +503,7 @@ namespace CSharpImpl {
               Console.WriteLine("using "+assembly.FullName+" for "+imagePath);
             }else {            
             try {              
-              assembly = Assembly.ReflectionOnlyLoad(shortName);                             
+              assembly = isDotNetCore ? Assembly.Load(shortName) : Assembly.ReflectionOnlyLoad(shortName);                             
               Console.WriteLine("loaded "+assembly.FullName+" for "+imagePath);
             }
             catch(Exception e2) {              
