@@ -531,8 +531,9 @@ namespace CSharpImpl {
 			return fullName.Substring(0, v);
 		}
     /// <summary>
-    /// Loads the library at the given path and returns its assembly handle. It returns 1 when
-    /// nothing could be loaded or when the file is not a .NET image (BadImageFormatException).
+    /// Loads the library at the given path and returns its assembly handle. It returns
+    /// INVALID_HANDLE when nothing could be loaded or when the file is not a .NET image
+    /// (BadImageFormatException).
     /// </summary>
     public int FindImage(string imagePath) {      
 			try {        
@@ -579,9 +580,9 @@ namespace CSharpImpl {
           return FindImage(assembly);
         }
 
-        return 1;
+        return INVALID_HANDLE;
       } catch(System.BadImageFormatException) {
-        return 1;
+        return INVALID_HANDLE;
       } catch(Exception e) {
         Console.WriteLine(imagePath);
         Console.WriteLine(e.GetType().ToString());
