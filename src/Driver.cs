@@ -411,7 +411,7 @@ namespace CSharpImpl {
     /// </summary>
     public int[] MethodGetCustomParameterAttributes(int methodIndex, int parameter) {
       int[] attrs = null;
-      if((methodIndex > 0) &&
+      if((methodIndex >= 0) &&
          (methodIndex < methods.Count)) {        
         var theseAttrs = methods[methodIndex].ParameterAttributes(parameter);
         if(theseAttrs != null) {

@@ -87,7 +87,7 @@ namespace CSharpImpl {
         /// </summary>
         public Vector<AttributeInfo> ParameterAttributes(Int32 parameter) {
             Vector<AttributeInfo> res = null;
-            if (parameter > 0 && parameter < method.GetParameters().Length) {
+            if (parameter >= 0 && parameter < method.GetParameters().Length) {
                 var attributesData = CustomAttributeData.GetCustomAttributes(method.GetParameters()[parameter]);
                 res = new Vector<AttributeInfo>(attributesData.Count);
                 foreach (var a in attributesData) {
