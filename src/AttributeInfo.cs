@@ -30,6 +30,20 @@ namespace CSharpImpl
         {
             get { return _val; }
         }
+        /// <summary>
+        /// Two arguments are equal when they have the same type and the same rendered value, and
+        /// the hash comes from those two, so two readings of one attribute use compare equal.
+        /// </summary>
+        public override bool Equals(object other)
+        {
+            if (!(other is AttributeArgumentInfo)) return false;
+            AttributeArgumentInfo a = (AttributeArgumentInfo)other;
+            return _type.Equals(a._type) && _val.Equals(a._val);
+        }
+        public override int GetHashCode()
+        {
+            return _type.GetHashCode() ^ _val.GetHashCode();
+        }
     }
     public class NamedAttributeArgumentInfo : AttributeArgumentInfo
     {
@@ -41,6 +55,18 @@ namespace CSharpImpl
         public string name
         {
             get { return _name; }
+        }
+        /// <summary>
+        /// Also requires the same member name, so two assignments of one value to different
+        /// members differ.
+        /// </summary>
+        public override bool Equals(object other)
+        {
+            return other is NamedAttributeArgumentInfo && base.Equals(other) && _name.Equals(((NamedAttributeArgumentInfo)other)._name);
+        }
+        public override int GetHashCode()
+        {
+            return base.GetHashCode() ^ _name.GetHashCode();
         }
     }
     public class AttributeInfo
