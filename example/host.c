@@ -45,15 +45,15 @@ static int read_ints(int handle, int_to_int count, copy_ints copy, int **result)
     return copy(handle, n, *result);
 }
 
+static int_to_string method_name;
+static int_to_int method_parameters, method_length;
+
 static void print_methods(const char *kind, int cls, int_to_int count, copy_ints copy) {
-    int_to_string name = adapter("MethodGetName");
-    int_to_int parameters = adapter("MethodGetNumberOfParameters");
-    int_to_int length = adapter("MethodGetBytecodeLength");
     int *methods;
     int n = read_ints(cls, count, copy, &methods);
     for (int i = 0; i < n; i++) {
-        char *method = name(methods[i]);
-        printf("  %s method %s parameters %d bytecode %d\n", kind, method, parameters(methods[i]), length(methods[i]));
+        char *method = method_name(methods[i]);
+        printf("  %s method %s parameters %d bytecode %d\n", kind, method, method_parameters(methods[i]), method_length(methods[i]));
         free(method);
     }
     free(methods);
@@ -122,6 +122,13 @@ int main(int argc, char **argv) {
 
     int_to_string class_name = adapter("ClassGetName");
     int_to_int parent = adapter("ClassGetParent");
+    int_to_int instance_count = adapter("ClassGetDeclaredInstanceMethodsNumber");
+    copy_ints instance_copy = adapter("ClassGetDeclaredInstanceMethods");
+    int_to_int static_count = adapter("ClassGetDeclaredStaticMethodsNumber");
+    copy_ints static_copy = adapter("ClassGetDeclaredStaticMethods");
+    method_name = adapter("MethodGetName");
+    method_parameters = adapter("MethodGetNumberOfParameters");
+    method_length = adapter("MethodGetBytecodeLength");
     int *classes;
     n = read_ints(image, adapter("ImageGetNumberOfClasses"), adapter("ImageAllClasses"), &classes);
     for (int i = 0; i < n; i++) {
@@ -131,8 +138,8 @@ int main(int argc, char **argv) {
         printf("class %s parent %s\n", cls, parent_name != NULL ? parent_name : "none");
         free(cls);
         free(parent_name);
-        print_methods("instance", classes[i], adapter("ClassGetDeclaredInstanceMethodsNumber"), adapter("ClassGetDeclaredInstanceMethods"));
-        print_methods("static", classes[i], adapter("ClassGetDeclaredStaticMethodsNumber"), adapter("ClassGetDeclaredStaticMethods"));
+        print_methods("instance", classes[i], instance_count, instance_copy);
+        print_methods("static", classes[i], static_count, static_copy);
     }
     free(classes);
     free(tpa);
