@@ -362,11 +362,12 @@ namespace CSharpImpl.Tests {
             int circle = SampleClass("Circle");
             int[] methods = Methods(circle);
             int[] attributes = Read<int>(circle, DriverAdapter.ClassGetCustomAttributesNumber, DriverAdapter.ClassGetCustomAttributes);
-            int setRadius = DriverAdapter.ResolveMethodToken(methods[0], typeof(Circle).GetProperty("Radius").GetSetMethod().MetadataToken);
+            int setRadiusToken = typeof(Circle).GetProperty("Radius").GetSetMethod().MetadataToken;
+            int setRadius = DriverAdapter.ResolveMethodToken(methods[0], setRadiusToken);
             DriverAdapter.ClearCaches();
             Assert.Equal(methods, Methods(circle));
             Assert.Equal(attributes, Read<int>(circle, DriverAdapter.ClassGetCustomAttributesNumber, DriverAdapter.ClassGetCustomAttributes));
-            Assert.Equal(setRadius, DriverAdapter.ResolveMethodToken(methods[0], typeof(Circle).GetProperty("Radius").GetSetMethod().MetadataToken));
+            Assert.Equal(setRadius, DriverAdapter.ResolveMethodToken(methods[0], setRadiusToken));
         }
     }
 }
