@@ -111,6 +111,7 @@ namespace CSharpImpl
         {
             this.attribute = attribute;
             this.arguments = arguments;
+            this.namedArguments = new NamedAttributeArgumentInfo[0];
         }
         public NamedAttributeArgumentInfo[] NamedArguments
         {

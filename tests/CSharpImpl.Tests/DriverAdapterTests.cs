@@ -318,6 +318,9 @@ namespace CSharpImpl.Tests {
             // Reading the same use again gives the same handle.
             Assert.Equal(onField, Read<int>(scale, DriverAdapter.FieldGetCustomAttributesNumber, DriverAdapter.FieldGetCustomAttributes));
             Assert.Equal(0, DriverAdapter.MethodGetCustomAttributesNumber(Method(circle, "Area")));
+            // One built from its type and positional arguments has no named arguments.
+            var built = new AttributeInfo(typeof(TagAttribute), new[] { new AttributeArgumentInfo(typeof(string), "scale"), new AttributeArgumentInfo(typeof(int), "1") });
+            Assert.True(built.Equals(new AttributeInfo(typeof(Circle).GetField("Scale").GetCustomAttributesData()[0])));
         }
 
         [Fact]
