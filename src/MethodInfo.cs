@@ -176,12 +176,12 @@ namespace CSharpImpl {
             get {
                 var body = method.GetMethodBody();
                 if (body != null) {
-                    // Follows the CIL method header formats: a one-byte tiny header when max stack
-                    // is at most 8 (a tiny header reads back as 8) and there are no locals or
-                    // exception clauses, and a twelve-byte fat header otherwise. For example, max
-                    // stack 8 with no locals and no clauses gives 1, and a method without a body
-                    // gives -1.
-                    if (body.MaxStackSize <= 8 && body.LocalVariables.Count == 0 && body.ExceptionHandlingClauses.Count == 0) {
+                    // Follows the CIL method header formats: a one-byte tiny header when the code
+                    // is under 64 bytes, max stack is at most 8 (a tiny header reads back as 8) and
+                    // there are no locals or exception clauses, and a twelve-byte fat header
+                    // otherwise. For example, 10 bytes of code with max stack 8, no locals and no
+                    // clauses gives 1, and a method without a body gives -1.
+                    if (body.GetILAsByteArray().Length < 64 && body.MaxStackSize <= 8 && body.LocalVariables.Count == 0 && body.ExceptionHandlingClauses.Count == 0) {
                         return 1;
                     } else {
                         return 12;

@@ -222,6 +222,7 @@ namespace CSharpImpl.Tests {
             Assert.Equal(-1, DriverAdapter.MethodGetLocalVariableType(describe, body.LocalVariables.Count));
             Assert.Equal(12, DriverAdapter.MethodGetHeaderSize(describe));
             Assert.Equal(1, DriverAdapter.MethodGetHeaderSize(Method(circle, "Lock")));
+            Assert.Equal(12, DriverAdapter.MethodGetHeaderSize(Method(SampleClass("Marks"), "Tally")));
             int area = Method(SampleClass("Shape`1"), "Area");
             Assert.Equal(-1, DriverAdapter.MethodGetHeaderSize(area));
             Assert.Equal(0, DriverAdapter.MethodGetBytecodeLength(area));

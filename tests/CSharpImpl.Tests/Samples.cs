@@ -21,6 +21,21 @@ namespace Samples {
     public static class Marks {
         public static void Mark([Tag("first", 0)] int spot) {
         }
+
+        // Over 64 bytes of IL with a small stack and no locals, so its body needs a fat header.
+        public static void Tally() {
+            Console.Write(1);
+            Console.Write(2);
+            Console.Write(3);
+            Console.Write(4);
+            Console.Write(5);
+            Console.Write(6);
+            Console.Write(7);
+            Console.Write(8);
+            Console.Write(9);
+            Console.Write(10);
+            Console.Write(11);
+        }
     }
 
     public abstract class Shape<T> {
