@@ -30,7 +30,7 @@ namespace CSharpImpl {
 		/// The largest ulong value, so it can never equal a real line number; MethodGetLineNumber
 		/// returns it when no registered range covers the offset.
 		/// </summary>
-		public const ulong INVALID_LINE_NUMBER = 18446744073709551615;
+		public const ulong INVALID_LINE_NUMBER = ulong.MaxValue;
 		/// <summary>
 		/// Returned by lookups that find nothing; InvalidHandle prints a message and returns it.
 		/// </summary>
@@ -327,7 +327,7 @@ namespace CSharpImpl {
           return staticConstructorCache[clsIndex];
         }
         else {
-          return -1;
+          return INVALID_HANDLE;
         }
       } catch (Exception e) {
         Console.WriteLine(e.StackTrace);
