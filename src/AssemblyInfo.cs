@@ -56,15 +56,15 @@ namespace CSharpImpl
         public string[] GetRefrencedAssamblies() {
             string[] refrencedAssemblies = null;
             try {
-                List<string> pom = new List<string>();
+                List<string> names = new List<string>();
                 AssemblyName[] list =  assembly.GetReferencedAssemblies();
                 if(list != null) {
                     foreach(AssemblyName name in list) {
                         if(name != null) {
-                            pom.Add(name.FullName);
+                            names.Add(name.FullName);
                         }
                     }
-                    refrencedAssemblies = pom.ToArray();
+                    refrencedAssemblies = names.ToArray();
                 }   
             } catch(ArgumentOutOfRangeException e) {
                 Console.WriteLine(e.StackTrace);

@@ -99,12 +99,12 @@ namespace CSharpImpl
             namedArguments = new NamedAttributeArgumentInfo[namedArgs.Count];
             foreach (CustomAttributeNamedArgument namedArg in namedArgs)
             {
-                Type _type= namedArg.TypedValue.ArgumentType;
+                Type type= namedArg.TypedValue.ArgumentType;
                 Object val = namedArg.TypedValue.Value;
                 // MemberInfo is the field or property the named argument assigns, so AllowMultiple
                 // = true gives name "AllowMultiple" and val "True".
-                String _name = namedArg.MemberInfo.Name;
-                namedArguments[count++] = new NamedAttributeArgumentInfo(_type, String.Format("{0}", val), _name);
+                String name = namedArg.MemberInfo.Name;
+                namedArguments[count++] = new NamedAttributeArgumentInfo(type, String.Format("{0}", val), name);
             }
         }
         public AttributeInfo(Type attribute, AttributeArgumentInfo[] arguments)

@@ -975,9 +975,9 @@ namespace CSharpImpl {
 				fqn = new StringBuilder(pkgName).Append('.').Append(clsName).Replace('/', '.').ToString();
 			else 
 				fqn = clsName.Replace('/', '.').ToString();
-			var temt = asm.GetType(fqn);
-			if(temt != null) {
-				var clsInfo = AddIfNeeded(new ClassInfo(temt));
+			var type = asm.GetType(fqn);
+			if(type != null) {
+				var clsInfo = AddIfNeeded(new ClassInfo(type));
 				return classes[clsInfo];
 			}
 			foreach(var d in GetDependencies(asmIndex)) {
@@ -1261,7 +1261,7 @@ namespace CSharpImpl {
         for(int i = 0; i < handlers.Length; i++) {
           var e = entries[i];
           string handlingType;
-          int catchClassIndex = -1, filterOffset = -1;
+          int catchTypeToken = -1, filterOffset = -1;
 					// Flags are tested in the order Filter, Finally, Fault; a clause with none of
 					// these flags is a plain typed catch.
 					if((e.Flags & ExceptionHandlingClauseOptions.Filter) == ExceptionHandlingClauseOptions.Filter) {
@@ -1279,20 +1279,20 @@ namespace CSharpImpl {
 						
 						// that's an assumption but seems to hold for now (and can easily be turned into an actual lookup table if need be)
 						// like PDB, ASM prepends "L_CLASS_" to exception tokens, so the source token makes it from .NET to Java intact		
-						catchClassIndex = e.CatchType.MetadataToken;					
+						catchTypeToken = e.CatchType.MetadataToken;					
 						// The catch type is registered so that it has a class handle to store next
 						// to its token.
 						var ci = AddIfNeeded(new ClassInfo(e.CatchType));						
 						// The first class handle stored for a token is kept for all later methods
 						// that use the same token value.
-						if(!exceptionTokens.ContainsKey(catchClassIndex)) {
-							exceptionTokens.Add(catchClassIndex, classes[ci]);
+						if(!exceptionTokens.ContainsKey(catchTypeToken)) {
+							exceptionTokens.Add(catchTypeToken, classes[ci]);
 						}
           }
 
-					// catchClassIndex stays -1 for non-catch clauses, and filterOffset is -1 for
+					// catchTypeToken stays -1 for non-catch clauses, and filterOffset is -1 for
 					// every clause kind except filters.
-					handlers[i] = new Common.ExceptionEntry(handlingType, catchClassIndex,
+					handlers[i] = new Common.ExceptionEntry(handlingType, catchTypeToken,
 						e.TryOffset, e.TryLength,
 						filterOffset, e.HandlerOffset, e.HandlerLength);
         }
@@ -1377,26 +1377,26 @@ namespace CSharpImpl {
 
     private System.Reflection.MethodBase ResolveMethodTokenOnFail1(int methodIndex, int token) {
       var mi = methods[methodIndex];
-      System.Reflection.MethodBase finfo = null;
+      System.Reflection.MethodBase minfo = null;
       try {
-        finfo = mi.Method.Module.ResolveMethod(token, mi.Method.DeclaringType.GetGenericArguments(), new Type[0]);
+        minfo = mi.Method.Module.ResolveMethod(token, mi.Method.DeclaringType.GetGenericArguments(), new Type[0]);
       } catch(System.NotSupportedException) {
       } catch(System.BadImageFormatException) {
       } catch(System.ArgumentException) {
       }
-      return finfo;
+      return minfo;
     }
 
     private System.Reflection.MethodBase ResolveMethodTokenOnFail2(int methodIndex, int token) {
       var mi = methods[methodIndex];
-      System.Reflection.MethodBase finfo = null;
+      System.Reflection.MethodBase minfo = null;
       try {
-        finfo = mi.Method.Module.ResolveMethod(token);
+        minfo = mi.Method.Module.ResolveMethod(token);
       } catch(System.NotSupportedException) {
       } catch(System.BadImageFormatException) {
       } catch(System.ArgumentException) {
       }
-      return finfo;
+      return minfo;
     }
     
     /// <summary>
