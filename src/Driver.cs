@@ -350,8 +350,7 @@ namespace CSharpImpl {
       var args  = attInfo.Arguments;
       // Arguments is an array of the positional constructor arguments, so its first dimension is
       // the argument count.
-      int n = args.GetLength(0);
-      return n;
+      return args.GetLength(0);
     }
 
     public int AttributeArgumentType(int attIndex, int argIndex) {
@@ -974,7 +973,7 @@ namespace CSharpImpl {
 			if (pkgName != null && pkgName.Length > 0)
 				fqn = new StringBuilder(pkgName).Append('.').Append(clsName).Replace('/', '.').ToString();
 			else 
-				fqn = clsName.Replace('/', '.').ToString();
+				fqn = clsName.Replace('/', '.');
 			var type = asm.GetType(fqn);
 			if(type != null) {
 				var clsInfo = AddIfNeeded(new ClassInfo(type));
@@ -1331,8 +1330,7 @@ namespace CSharpImpl {
     public string ResolveStringToken(int methodIndex, int token) {
       // String tokens from the method's IL are scoped to its module, so they are resolved through
       // that module.
-      string msg = methods[methodIndex].Method.Module.ResolveString(token);
-      return msg;
+      return methods[methodIndex].Method.Module.ResolveString(token);
     }
 
     public int WithGetNumParams(int clsIndex) {      

@@ -167,8 +167,7 @@ namespace CSharpImpl {
                 if (body != null) {
                     return body.ExceptionHandlingClauses;
                 }
-                IList<ExceptionHandlingClause> empty = new List<ExceptionHandlingClause>(0);
-                return empty;
+                return new List<ExceptionHandlingClause>(0);
             }
         }
 
