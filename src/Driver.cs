@@ -542,12 +542,12 @@ namespace CSharpImpl {
           // loaded, so its types are the same Type objects the runtime itself uses.
           if (isDotNetCore) {                  
             int a = 12345;
-            Assembly myAsm = a.GetType().Assembly;
-            string myAssemblyName = getDllShortName(myAsm.FullName);                                  
+            Assembly coreAsm = a.GetType().Assembly;
+            string coreAssemblyName = getDllShortName(coreAsm.FullName);                                  
             // in .NET Core we must use Load to be able to load core framework types in the reflection context since there is no specific "reflection context" in .NET Core
             // if the assembly happens to load the executing assembly we use the executing Assembly instance described in the Assembly.FullName string
-            if (imagePath.EndsWith(myAssemblyName+".dll")) {
-              assembly = myAsm;
+            if (imagePath.EndsWith(coreAssemblyName+".dll")) {
+              assembly = coreAsm;
             } else {          
               assembly = Assembly.LoadFrom(imagePath);
             }
@@ -981,9 +981,9 @@ namespace CSharpImpl {
 			}
 			foreach(var d in GetDependencies(asmIndex)) {
 				if(!visited.Contains(d)) {
-					var dependeeType = FindClassImpl(d, clsName, pkgName, visited);
-					if(dependeeType != INVALID_HANDLE) {
-						return dependeeType;
+					var dependeeClsIndex = FindClassImpl(d, clsName, pkgName, visited);
+					if(dependeeClsIndex != INVALID_HANDLE) {
+						return dependeeClsIndex;
 					}
 				}
 			}
